@@ -31,7 +31,11 @@ namespace Dravania {
             if (!Uri.TryCreate(uri, UriKind.Absolute, out u) || (u.Scheme != Uri.UriSchemeHttp && u.Scheme != Uri.UriSchemeHttps)) return false;
             return u.Host == "dravania.example" || u.Host.EndsWith(".dravania.example");
         }
-        public static void OpenExternal(string uri) { Process.Start(new ProcessStartInfo(uri) { UseShellExecute = true }); }
+        public static void OpenExternal(string uri) {
+            // Mono's shell execute of an address fails even where it finds xdg-open, so there xdg-open is called itself.
+            if (Environment.OSVersion.Platform == PlatformID.Unix) Process.Start("xdg-open", "\"" + uri.Replace("\"", "%22") + "\"");
+            else Process.Start(new ProcessStartInfo(uri) { UseShellExecute = true });
+        }
 
         [DllImport("user32.dll", EntryPoint = "SetForegroundWindow")]
         private static extern bool SetForegroundWindowNative(IntPtr hwnd);

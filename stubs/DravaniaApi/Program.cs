@@ -27,7 +27,10 @@ namespace DravaniaApi {
                     else if (c.Request.HttpMethod == "POST" && path == "files/upload") said = Upload(c, body);
                     else if (c.Request.HttpMethod == "POST" && path == "ai/ask") said = Ask(c, Encoding.UTF8.GetString(Bytes.GetBytes(body)));
                     else said = Reply(c, 404, "application/json", Error("no such call"), "not found");
-                } catch (Exception ex) { said = Reply(c, 500, "application/json", Error(ex.Message), "failed: " + ex.Message); }
+                } catch (Exception ex) {
+                    // A request that the listener already answered (411 for a POST without a length) can't be answered again.
+                    said = "failed: " + ex.Message; try { Reply(c, 500, "application/json", Error(ex.Message), said); } catch { }
+                }
                 Console.WriteLine(c.Request.HttpMethod + " " + path + ": " + said);
             }
         }
