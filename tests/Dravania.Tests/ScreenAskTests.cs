@@ -33,10 +33,13 @@ namespace Dravania.Tests {
         private readonly ApiServer server;
         public ScreenAskTests(ApiServer server) { this.server = server; }
 
-        /// <summary>Asks about a 320x200 screenshot as the main window's "Ask about my screen" does, with this token, and returns what the form shows.</summary>
-        private static string Ask(string token, string question, out bool askEnabled) {
+        /// <summary>
+        /// Asks about a 320x200 screenshot as the main window's "Ask about my screen" does, with this token, waits until
+        /// the Ask button is enabled again and returns what the form shows.
+        /// </summary>
+        private static string Ask(string token, string question) {
             Environment.SetEnvironmentVariable("DRAVANIA_TOKEN", token);
-            string page = null; bool enabled = false;
+            string page = null;
             Ui.Run(() => {
                 var shot = new Bitmap(320, 200); using (var g = Graphics.FromImage(shot)) g.Clear(Color.SteelBlue);
                 var form = new ScreenAskForm(shot); form.Show();
@@ -46,17 +49,16 @@ namespace Dravania.Tests {
                 var ask = (Button)form.AcceptButton;
                 ask.PerformClick();
                 Ui.Until(() => ask.Enabled);
-                page = Ui.Page(web); enabled = ask.Enabled;
+                page = Ui.Page(web);
             });
-            askEnabled = enabled;
             return page;
         }
         private static string[] Shots() { return Directory.GetFiles(Path.GetTempPath(), "dravania-screen-*.jpg"); }
 
         [Fact]
         public void AnswerAboutTheScreenshotIsShownAsText() {
-            var before = Shots(); bool enabled;
-            string page = Ask(ApiServer.Token, "Is <b>this</b> \"ok\"?", out enabled);
+            var before = Shots();
+            string page = Ask(ApiServer.Token, "Is <b>this</b> \"ok\"?");
             Assert.Contains("You asked: Is <b>this</b> \"ok\"?", page);
             Assert.Contains("About your screenshot", page);
             Assert.Contains("• screen.jpg: 320 × 200 pixels", page);
@@ -67,17 +69,15 @@ namespace Dravania.Tests {
 
         [Fact]
         public void WithoutATokenNothingIsSent() {
-            int said; lock (server.Lines) said = server.Lines.Count; bool enabled;
-            Assert.Contains("Sign in first", Ask(null, "What is this?", out enabled));
+            int said; lock (server.Lines) said = server.Lines.Count;
+            Assert.Contains("Sign in first", Ask(null, "What is this?"));
             Thread.Sleep(300);
             lock (server.Lines) Assert.Equal(said, server.Lines.Count);
         }
 
         [Fact]
         public void RefusedTokenFailsTheUploadAndAskCanBePressedAgain() {
-            bool enabled;
-            Assert.Contains("Screenshot upload failed", Ask("wrong-token", "What is this?", out enabled));
-            Assert.True(enabled);
+            Assert.Contains("Screenshot upload failed", Ask("wrong-token", "What is this?"));
             Assert.True(server.Said("refused the token") > 0);
         }
     }
