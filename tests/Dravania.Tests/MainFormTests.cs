@@ -27,7 +27,7 @@ namespace Dravania.Tests {
 
         [Fact]
         public void QuickAskPopsUpNearTheCursorAndHandsLinksOn() {
-            // Mono hands a URL to xdg-open from PATH: this one records it.
+            // Under Mono, App.OpenExternal hands the address to xdg-open from PATH: this one records it.
             string bin = Path.Combine(Path.GetTempPath(), "dravania-test-bin"), opened = Path.Combine(bin, "opened.txt");
             Directory.CreateDirectory(bin); File.Delete(opened);
             File.WriteAllText(Path.Combine(bin, "xdg-open"), "#!/bin/sh\necho \"$1\" > " + opened + "\n");
