@@ -158,10 +158,11 @@ namespace Dravania {
                 // Task.Run keeps this request off the UI thread. The await resumes on the UI
                 // thread, where Show and the button are updated.
                 string result = await Task.Run(() => {
-                        var wc = new WebClient();
-                        wc.Headers["content-type"] = "application/json";
-                        wc.Headers["authorization"] = "Bearer " + bearer;
-                        return System.Text.Encoding.UTF8.GetString(wc.UploadData(url, "POST", System.Text.Encoding.UTF8.GetBytes(body)));
+                        using (var wc = new WebClient()) {
+                            wc.Headers["content-type"] = "application/json";
+                            wc.Headers["authorization"] = "Bearer " + bearer;
+                            return System.Text.Encoding.UTF8.GetString(wc.UploadData(url, "POST", System.Text.Encoding.UTF8.GetBytes(body)));
+                        }
                     });
 
                 // The endpoint emits SSE frames; concatenate every delta in order to rebuild the final text.
@@ -177,9 +178,9 @@ namespace Dravania {
                     }
                     if (sb.Length > 0) outText = sb.ToString();
                 }
-                // An empty or blank answer falls back to the raw response.
+                // An empty or blank answer falls back to the raw response, which Markdown encodes.
                 if (string.IsNullOrWhiteSpace(outText))
-                    outText = result.Contains("error") ? "**Sorry, the Dravania request failed.** " + System.Net.WebUtility.HtmlEncode(result) : "**Dravania did not return an answer.**\n\nRaw response:\n```\n" + System.Net.WebUtility.HtmlEncode(result) + "\n```";
+                    outText = result.Contains("error") ? "**Sorry, the Dravania request failed.** " + result : "**Dravania did not return an answer.**\n\nRaw response:\n```\n" + result + "\n```";
                 Show(Html(Markdown(outText)));
             } catch (Exception ex) {
                 Show(Html("<p><b>Could not contact Dravania.</b> " + System.Net.WebUtility.HtmlEncode(ex.Message) + "</p><p>Open a chat window and sign in, then try again — Dravania Ai needs your account.</p>"));
