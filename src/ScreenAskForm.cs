@@ -118,7 +118,7 @@ namespace Dravania {
 
                 string url = Config.Api2 + "ai/ask";
                 string inst = "You are Dravania Ai looking at a screenshot from the user's screen. Describe what is shown, explain it, and give concrete next steps. If the screenshot shows text, commands, or code, quote them exactly. Do not invent details you cannot see.";
-                string upfile = Config.Api2 + "files/upload?autoAttach=1&restricted=1&source=screen_ask";
+                string uploadUrl = Config.Api2 + "files/upload?autoAttach=1&restricted=1&source=screen_ask";
 
                 string fileId = null;
                 string body;
@@ -131,23 +131,23 @@ namespace Dravania {
                     using (var wc = new WebClient()) {
                         // A new boundary is used each time. The body is assembled as bytes because
                         // the raw JPEG sits between the UTF-8 header and the closing boundary.
-                        var up = "-----ScreenAskBoundary" + Guid.NewGuid().ToString("N");
-                        wc.Headers["content-type"] = "multipart/form-data; boundary=" + up;
+                        var boundary = "-----ScreenAskBoundary" + Guid.NewGuid().ToString("N");
+                        wc.Headers["content-type"] = "multipart/form-data; boundary=" + boundary;
                         wc.Headers["authorization"] = "Bearer " + bearer;
                         var payload = new System.Text.StringBuilder();
-                        payload.Append("--" + up + "\r\nContent-Disposition: form-data; name=\"file\"; filename=\"screen.jpg\"\r\ncontent-type: " + mime + "\r\n\r\n");
+                        payload.Append("--" + boundary + "\r\nContent-Disposition: form-data; name=\"file\"; filename=\"screen.jpg\"\r\ncontent-type: " + mime + "\r\n\r\n");
                         byte[] jpegBytes = File.ReadAllBytes(path);
                         var header = Encoding.UTF8.GetBytes(payload.ToString());
-                        var tail = Encoding.UTF8.GetBytes("\r\n--" + up + "--\r\n");
-                        var body2 = new byte[header.Length + jpegBytes.Length + tail.Length];
-                        Buffer.BlockCopy(header, 0, body2, 0, header.Length);
-                        Buffer.BlockCopy(jpegBytes, 0, body2, header.Length, jpegBytes.Length);
-                        Buffer.BlockCopy(tail, 0, body2, header.Length + jpegBytes.Length, tail.Length);
-                        string uj = System.Text.Encoding.UTF8.GetString(wc.UploadData(upfile, "POST", body2));
+                        var tail = Encoding.UTF8.GetBytes("\r\n--" + boundary + "--\r\n");
+                        var uploadBody = new byte[header.Length + jpegBytes.Length + tail.Length];
+                        Buffer.BlockCopy(header, 0, uploadBody, 0, header.Length);
+                        Buffer.BlockCopy(jpegBytes, 0, uploadBody, header.Length, jpegBytes.Length);
+                        Buffer.BlockCopy(tail, 0, uploadBody, header.Length + jpegBytes.Length, tail.Length);
+                        string uploadResponse = System.Text.Encoding.UTF8.GetString(wc.UploadData(uploadUrl, "POST", uploadBody));
                         // Only a 36-character id of hex digits and dashes is accepted. Otherwise
                         // up to the first 240 characters of the response are shown, encoded.
-                        var m = Regex.Match(uj, "\"id\"\\s*:\\s*\"([0-9a-f-]{36})\"");
-                        if (!m.Success) { Show(Html("<p><b>Could not attach screenshot:</b> " + System.Net.WebUtility.HtmlEncode(uj.Length > 240 ? uj.Substring(0, 240) : uj) + "</p>")); ask.Enabled = true; return; }
+                        var m = Regex.Match(uploadResponse, "\"id\"\\s*:\\s*\"([0-9a-f-]{36})\"");
+                        if (!m.Success) { Show(Html("<p><b>Could not attach screenshot:</b> " + System.Net.WebUtility.HtmlEncode(uploadResponse.Length > 240 ? uploadResponse.Substring(0, 240) : uploadResponse) + "</p>")); ask.Enabled = true; return; }
                         fileId = m.Groups[1].Value;
                     }
                 } catch (Exception ex) { Show(Html("<p><b>Screenshot upload failed:</b> " + System.Net.WebUtility.HtmlEncode(ex.Message) + "</p>")); ask.Enabled = true; return; }
