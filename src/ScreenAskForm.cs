@@ -143,14 +143,14 @@ namespace Dravania {
                         Buffer.BlockCopy(header, 0, uploadBody, 0, header.Length);
                         Buffer.BlockCopy(jpegBytes, 0, uploadBody, header.Length, jpegBytes.Length);
                         Buffer.BlockCopy(tail, 0, uploadBody, header.Length + jpegBytes.Length, tail.Length);
-                        string uploadResponse = System.Text.Encoding.UTF8.GetString(wc.UploadData(uploadUrl, "POST", uploadBody));
+                        string uploadResponse = Encoding.UTF8.GetString(wc.UploadData(uploadUrl, "POST", uploadBody));
                         // Only a 36-character id of hex digits and dashes is accepted. Otherwise
                         // up to the first 240 characters of the response are shown, encoded.
                         var m = Regex.Match(uploadResponse, "\"id\"\\s*:\\s*\"([0-9a-f-]{36})\"");
-                        if (!m.Success) { Show(Html("<p><b>Could not attach screenshot:</b> " + System.Net.WebUtility.HtmlEncode(uploadResponse.Length > 240 ? uploadResponse.Substring(0, 240) : uploadResponse) + "</p>")); ask.Enabled = true; return; }
+                        if (!m.Success) { Show(Html("<p><b>Could not attach screenshot:</b> " + WebUtility.HtmlEncode(uploadResponse.Length > 240 ? uploadResponse.Substring(0, 240) : uploadResponse) + "</p>")); ask.Enabled = true; return; }
                         fileId = m.Groups[1].Value;
                     }
-                } catch (Exception ex) { Show(Html("<p><b>Screenshot upload failed:</b> " + System.Net.WebUtility.HtmlEncode(ex.Message) + "</p>")); ask.Enabled = true; return; }
+                } catch (Exception ex) { Show(Html("<p><b>Screenshot upload failed:</b> " + WebUtility.HtmlEncode(ex.Message) + "</p>")); ask.Enabled = true; return; }
 
                 // 2) Ask with the uploaded screenshot attached.
                 body = "{\"mode\":\"ask\",\"message\":" + JsonString(q) + ",\"ideas\":[],\"history\":[],\"instructions\":" + JsonString(inst) + ",\"purpose\":\"other\",\"attachedFileIds\":[" + JsonString(fileId) + "]}";
@@ -161,7 +161,7 @@ namespace Dravania {
                         using (var wc = new WebClient()) {
                             wc.Headers["content-type"] = "application/json";
                             wc.Headers["authorization"] = "Bearer " + bearer;
-                            return System.Text.Encoding.UTF8.GetString(wc.UploadData(url, "POST", System.Text.Encoding.UTF8.GetBytes(body)));
+                            return Encoding.UTF8.GetString(wc.UploadData(url, "POST", Encoding.UTF8.GetBytes(body)));
                         }
                     });
 
@@ -183,7 +183,7 @@ namespace Dravania {
                     outText = result.Contains("error") ? "**Sorry, the Dravania request failed.** " + result : "**Dravania did not return an answer.**\n\nRaw response:\n```\n" + result + "\n```";
                 Show(Html(Markdown(outText)));
             } catch (Exception ex) {
-                Show(Html("<p><b>Could not contact Dravania.</b> " + System.Net.WebUtility.HtmlEncode(ex.Message) + "</p><p>Open a chat window and sign in, then try again — Dravania Ai needs your account.</p>"));
+                Show(Html("<p><b>Could not contact Dravania.</b> " + WebUtility.HtmlEncode(ex.Message) + "</p><p>Open a chat window and sign in, then try again — Dravania Ai needs your account.</p>"));
             } finally {
                 try { File.Delete(path); } catch { }
                 ask.Enabled = true;
