@@ -134,10 +134,8 @@ namespace Dravania {
                         var boundary = "-----ScreenAskBoundary" + Guid.NewGuid().ToString("N");
                         wc.Headers["content-type"] = "multipart/form-data; boundary=" + boundary;
                         wc.Headers["authorization"] = "Bearer " + bearer;
-                        var payload = new System.Text.StringBuilder();
-                        payload.Append("--" + boundary + "\r\nContent-Disposition: form-data; name=\"file\"; filename=\"screen.jpg\"\r\ncontent-type: " + mime + "\r\n\r\n");
+                        var header = Encoding.UTF8.GetBytes("--" + boundary + "\r\nContent-Disposition: form-data; name=\"file\"; filename=\"screen.jpg\"\r\ncontent-type: " + mime + "\r\n\r\n");
                         byte[] jpegBytes = File.ReadAllBytes(path);
-                        var header = Encoding.UTF8.GetBytes(payload.ToString());
                         var tail = Encoding.UTF8.GetBytes("\r\n--" + boundary + "--\r\n");
                         var uploadBody = new byte[header.Length + jpegBytes.Length + tail.Length];
                         Buffer.BlockCopy(header, 0, uploadBody, 0, header.Length);
