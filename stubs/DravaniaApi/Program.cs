@@ -12,7 +12,7 @@ using System.Text.RegularExpressions;
 namespace DravaniaApi {
     internal static class Program {
         // Latin-1 maps every byte to one char and back, so a multipart body can be cut as a string.
-        private static readonly Encoding Bytes = Encoding.GetEncoding(28591);
+        private static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
         private static readonly Dictionary<string, Tuple<string, byte[]>> files = new Dictionary<string, Tuple<string, byte[]>>();
 
         private static void Main(string[] args) {
@@ -22,10 +22,10 @@ namespace DravaniaApi {
             while (true) {
                 var c = listener.GetContext(); string path = c.Request.Url.AbsolutePath.Substring("/api/v2/".Length), said;
                 try {
-                    string body; using (var r = new StreamReader(c.Request.InputStream, Bytes, false)) body = r.ReadToEnd();
+                    string body; using (var r = new StreamReader(c.Request.InputStream, Latin1, false)) body = r.ReadToEnd();
                     if (c.Request.Headers["authorization"] != "Bearer " + args[1]) said = Reply(c, 401, "application/json", Error("not signed in"), "refused the token");
                     else if (c.Request.HttpMethod == "POST" && path == "files/upload") said = Upload(c, body);
-                    else if (c.Request.HttpMethod == "POST" && path == "ai/ask") said = Ask(c, Encoding.UTF8.GetString(Bytes.GetBytes(body)));
+                    else if (c.Request.HttpMethod == "POST" && path == "ai/ask") said = Ask(c, Encoding.UTF8.GetString(Latin1.GetBytes(body)));
                     else said = Reply(c, 404, "application/json", Error("no such call"), "not found");
                 } catch (Exception ex) {
                     // A request that the listener already answered (411 for a POST without a length) can't be answered again.
@@ -39,11 +39,11 @@ namespace DravaniaApi {
             string boundary = Regex.Match(c.Request.ContentType ?? "", "boundary=\"?([^\";]+)").Groups[1].Value;
             foreach (var part in body.Split(new[] { "--" + boundary }, StringSplitOptions.None)) {
                 int end = part.IndexOf("\r\n\r\n"); if (end < 0) continue;
-                string head = Encoding.UTF8.GetString(Bytes.GetBytes(part.Substring(0, end)));
+                string head = Encoding.UTF8.GetString(Latin1.GetBytes(part.Substring(0, end)));
                 if (!Regex.IsMatch(head, "name=\"file\"")) continue;
                 string name = Regex.Match(head, "filename=\"([^\"]*)\"").Groups[1].Value, id = Guid.NewGuid().ToString();
                 // The part's content ends with the CRLF that comes before the next boundary.
-                byte[] data = Bytes.GetBytes(part.Substring(end + 4, part.Length - end - 6));
+                byte[] data = Latin1.GetBytes(part.Substring(end + 4, part.Length - end - 6));
                 files[id] = Tuple.Create(name, data);
                 return Reply(c, 200, "application/json", "{\"id\":\"" + id + "\",\"name\":" + Json(name) + ",\"size\":" + data.Length + "}", "kept " + name + " (" + data.Length + " bytes) as " + id);
             }
